@@ -14,6 +14,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SolarLauncher.Services;
+using Localization = SolarLauncher.Services.Localization;
 using Dict = System.Collections.Generic.Dictionary<string, object>;
 
 namespace SolarLauncher

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SolarLauncher
+{
+    public partial class App : Application
+    {
+    }
+}
