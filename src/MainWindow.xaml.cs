@@ -714,6 +714,7 @@ namespace SolarLauncher
                 // en.
                 StatusText.Text = online ? Localization.F(players > 1 || (players == 0 && Localization.Current != "fr") ? "Status.OnlineN" : "Status.Online1", players) : Localization.T("Status.Offline");
                 StatusDetail.Text = online ? Localization.F("Status.DetailOnline", players, s["peak_today"], s["peak_all"]) : Localization.T("Status.DetailOffline");
+                StatusPill.ToolTip = null;
             }
             catch (Exception ex)
             {
