@@ -335,7 +335,7 @@ namespace SolarLauncher
             }
             catch (OperationCanceledException) { }
             catch (Exception ex) { if (!cts.IsCancellationRequested) { EndLink(cts); ShowLogin(ex.Message); } }
-            finally { EndLink(cts); }
+            finally { EndLink(cts); cts.Dispose(); }
         }
 
         private void EndLink(CancellationTokenSource cts)
@@ -617,6 +617,7 @@ namespace SolarLauncher
             finally
             {
                 m_updating = false;
+                pause.Dispose();
                 RefreshButtons();
             }
         }
