@@ -657,8 +657,8 @@ namespace SolarLauncher
                     SetProgress(Localization.F("Play.Launching", account.Nickname), started / (double)chosen.Count);
                     try
                     {
-                        var (login, passwd) = await m_api.Play(account.Id);
-                        GameLauncher.Start(m_settings.ClientDir, login, passwd, m_settings.Language, ports);
+                        var (login, token) = await m_api.Play(account.Id);
+                        GameLauncher.Start(m_settings.ClientDir, login, token, m_settings.Language, ports);
                         // The 2.5 s gap comes between consecutive launches only, never after the
                         // last one.
                         if (++started < chosen.Count) await Task.Delay(2500);
