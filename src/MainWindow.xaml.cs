@@ -60,7 +60,7 @@ namespace SolarLauncher
             ClientDirBox.Text = m_settings.ClientDir;
             // L'item de langue enregistre, ou le premier s'il n'existe plus.
             LanguageBox.SelectedItem = LanguageBox.Items.Cast<ComboBoxItem>()
-                .FirstOrDefault(i => (string)i.Tag == m_settings.Language) ?? (object)LanguageBox.Items[0];
+                .FirstOrDefault(i => (string)i.Tag == m_settings.Language) ?? LanguageBox.Items[0];
             SiteText.Text = SiteLine();
             m_timer.Tick += OnTick;
         }
@@ -401,7 +401,7 @@ namespace SolarLauncher
             {
                 var data = await m_api.Accounts();
                 NicknameText.Text = Convert.ToString(data["nickname"]);
-                var saved = new HashSet<int>(m_settings.SelectedAccounts ?? new System.Collections.Generic.List<int>());
+                var saved = new HashSet<int>(m_settings.SelectedAccounts ?? new List<int>());
                 m_accounts = Api.List(data["accounts"]).Cast<Dict>().Select(a =>
                 {
                     bool banned = Convert.ToBoolean(a["banned"]);

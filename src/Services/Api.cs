@@ -69,7 +69,6 @@ namespace SolarLauncher.Services
                 req.Content = new StringContent(m_json.Serialize(body), Encoding.UTF8, "application/json");
 
             HttpResponseMessage res;
-            string text;
             try
             {
                 // Only the transport can fail here; an HTTP error status is handled below, after
@@ -82,7 +81,7 @@ namespace SolarLauncher.Services
             }
             // The body is read even on failure, since an error reply carries the text shown to the
             // player.
-            text = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
+            string text = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
 
             Dictionary<string, object> data;
             try
