@@ -43,7 +43,7 @@ namespace SolarLauncher.Services
             m_http.DefaultRequestHeaders.UserAgent.ParseAdd("SolarLauncher/" + Api.Version);
         }
 
-        /// <summary>The manifest entry, as returned by Api.GetManifest.</summary>
+        /// <summary>The manifest entry, as returned by Api.Manifest.</summary>
         private class Entry { public string Path, Sha256; public long Size; }
 
         /// <summary>What the launcher shows while it checks and downloads.</summary>
